@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace DmgMounter
+{
+    /// <summary>
+    /// Records each mounted image as an XML file in a shared temp folder, one file per mount, so
+    /// later launches can find an existing mount.
+    /// </summary>
+    internal static class ImageRegistry
+    {
+        private static readonly string _tempFolderPath = Path.Combine(Path.GetTempPath(), "ixdefen.macdrive.disk-images");
+
+        internal static IDisposable Add(string imageFilePath, string mountPoint)
+        {
+            var folder = _tempFolderPath;
+            if (!Directory.Exists(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+
+            // A GUID name keeps files from separate mounts and processes from colliding.
+            var fileName = $"mounted-{Guid.NewGuid():N}.xml";
+            var filePath = Path.Combine(folder, fileName);
+
+            {
+                var doc = new XDocument(
+                    new XElement("DiskImage",
+                        new XAttribute("Source", Path.GetFullPath(imageFilePath)),
+                        new XAttribute("MountPoint", mountPoint),
+                        new XAttribute("ProcessID", Process.GetCurrentProcess().Id)
+                    )
+                );
+
+                using (var fs = new FileStream(filePath, FileMode.Create))
+                {
+                    doc.Save(fs);
+                }
+            }
+
+            // The returned handle owns the entry: closing it, or the process ending, deletes the
+            // file. Sharing Read lets IsMounted open it meanwhile.
+            var fileHandle = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+            return fileHandle;
+        }
+        
+
+        internal static IDisposable AcquireExclusive()
+        {
+            var mutex = new Mutex(initiallyOwned: true, name: @"Global\macdrive.dmgmounter.mount");
+            return mutex;
+        }
+
+        internal static bool IsMounted(string imageFilePath, out string existingMountPoint)
+        {
+            existingMountPoint = default;
+
+            if (!Directory.Exists(_tempFolderPath))
+            {
+                return false;
+            }
+
+            imageFilePath = Path.GetFullPath(imageFilePath);
+
+            foreach (var file in Directory.EnumerateFiles(_tempFolderPath, "mounted-*.xml", SearchOption.TopDirectoryOnly))
+            {
+                // Files that are locked, malformed, or deleted after enumeration are skipped.
+                try
+                {
+                    // FileShare.Delete is required because the owning handle was opened with
+                    // DeleteOnClose.
+                    using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096))
+                    {
+                        var doc = XDocument.Load(fs);
+                        var existingImageFilePath = doc.Root.Attribute("Source").Value;
+                        // Both sides are full paths; the comparison is exact and case-sensitive.
+                        if (existingImageFilePath == imageFilePath)
+                        {
+                            existingMountPoint = doc.Root.Attribute("MountPoint").Value;
+                            return true;
+                        }
+                    }
+                }
+                catch { }
+            }
+
+            return false;
+        }
+    }
+}
