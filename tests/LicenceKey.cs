@@ -12,7 +12,7 @@ namespace Tests
     {
         public LicenceKey(string keyPath = null)
         {
-            KeyPath = keyPath ?? @"Software\Tests\Licenses\" + Guid.NewGuid().ToString("N");
+            KeyPath = keyPath ?? @"Software\Tests-" + Guid.NewGuid().ToString("N");
             Folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             FilePath = System.IO.Path.Combine(Folder, "licence.lic");
             using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))

@@ -45,7 +45,7 @@ namespace Tests
         [Fact]
         public void OpeningAMissingKeyThrowsAndReleasesTheComThread()
         {
-            Assert.Throws<FileNotFoundException>(() => License.Open(@"HKLM\Software\Tests\Licenses\missing"));
+            Assert.Throws<FileNotFoundException>(() => License.Open(@"HKLM\Software\Tests-missing"));
 
             // Had the failed open kept its ComThread, both acquires would get that same one.
             var first = ComThread.Acquire();

@@ -161,14 +161,14 @@ namespace MacDriveService.Library
 			// unknown.
 			switch (license.State)
 			{
-				case LicenseState.Expired:
-				case LicenseState.Missing:
+				case LicenseState.VerifyPeriodExpired:
+				case LicenseState.OutOfTheBox:
 					data.LicenseState = LICENSE_STATE.EXPIRED;
 					break;
 				case LicenseState.Unknown:
 					data.LicenseState = LICENSE_STATE.UNKNOWN;
 					break;
-				case LicenseState.Valid:
+				case LicenseState.Active:
 					data.LicenseState = LICENSE_STATE.OK;
 					break;
 				default:

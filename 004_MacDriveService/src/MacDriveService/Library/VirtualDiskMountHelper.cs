@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Devices;
+using RocketHelpers;
 using Storage;
 
 namespace MacDriveService.Library
