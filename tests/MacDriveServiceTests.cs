@@ -138,13 +138,11 @@ namespace Tests
             using (var services = new BackgroundServices())
             {
                 services.Start();
-                Assert.Contains("IsOnline=True", File.ReadAllLines(present));
-                Assert.Contains("IsReadOnly=False", File.ReadAllLines(present));
-                Assert.Contains("IsOnline=False", File.ReadAllLines(other));
+                Assert.Contains("IsOnline=True\nIsReadOnly=False", ReadSharedText(present));
+                Assert.Contains("IsOnline=False\nIsReadOnly=True", ReadSharedText(other));
 
                 var arriving = AddDisk(@"ROOT\SoftRAIDVolume");
-                Assert.True(Eventually.True(() => File.ReadAllText(arriving).Contains("IsOnline=True")));
-                Assert.Contains("IsReadOnly=False", File.ReadAllLines(arriving));
+                Assert.True(Eventually.True(() => ReadSharedText(arriving).Contains("IsOnline=True\nIsReadOnly=False")));
             }
         }
 
@@ -153,7 +151,7 @@ namespace Tests
         /// </summary>
         private List<LICENSE_STATE> SentStates(string device)
         {
-            var bytes = File.ReadAllBytes(Path.Combine(_root, "devices", device));
+            var bytes = ReadShared(Path.Combine(_root, "devices", device));
             var size = sizeof(int) + Marshal.SizeOf<LICENSE_INFORMATION>();
             var states = new List<LICENSE_STATE>();
             for (var offset = 0; offset + size <= bytes.Length; offset += size)
@@ -164,6 +162,21 @@ namespace Tests
             }
             return states;
         }
+
+        /// <summary>
+        /// Read as the stand-ins write, sharing the file, so that no write fails while a test reads.
+        /// </summary>
+        private static byte[] ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var bytes = new byte[stream.Length];
+                stream.Read(bytes, 0, bytes.Length);
+                return bytes;
+            }
+        }
+
+        private static string ReadSharedText(string path) => System.Text.Encoding.UTF8.GetString(ReadShared(path));
 
         /// <summary>
         /// Written beside the folder and moved in, so the stand-in sees it whole.
@@ -186,23 +199,6 @@ namespace Tests
             var temporary = Path.Combine(_root, Guid.NewGuid().ToString("N"));
             File.WriteAllText(temporary, text);
             File.Move(temporary, path);
-        }
-
-        private sealed class TraceLines : TraceListener
-        {
-            private readonly List<string> _lines = new List<string>();
-
-            public bool Contains(string text)
-            {
-                lock (_lines) return _lines.Any(line => line.Contains(text));
-            }
-
-            public override void Write(string message) => WriteLine(message);
-
-            public override void WriteLine(string message)
-            {
-                lock (_lines) _lines.Add(message);
-            }
         }
     }
 }

@@ -8,31 +8,42 @@ namespace Stubs
 {
     internal static class KeyValueFile
     {
+        /// <summary>
+        /// Reading and writing share the file, so a watcher reading it never fails a write.
+        /// </summary>
         public static Dictionary<string, string> Read(string path)
         {
-            return File.ReadAllLines(path)
-                .Select(line => line.Split(new[] { '=' }, 2))
-                .Where(pair => pair.Length == 2)
-                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim(), StringComparer.OrdinalIgnoreCase);
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd().Split('\n')
+                    .Select(line => line.Split(new[] { '=' }, 2))
+                    .Where(pair => pair.Length == 2)
+                    .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim(), StringComparer.OrdinalIgnoreCase);
+            }
         }
 
         public static void Write(string path, Dictionary<string, string> values)
         {
-            File.WriteAllLines(path, values.Select(pair => $"{pair.Key}={pair.Value}"));
+            using (var writer = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)))
+            {
+                writer.Write(string.Concat(values.Select(pair => $"{pair.Key}={pair.Value}\n")));
+            }
         }
 
         /// <summary>
-        /// Watches a folder for files with the extension that are created, written or moved in.
+        /// Watches a folder for files with the extension that are created, written, moved in or
+        /// renamed to it.
         /// </summary>
         public static FileSystemWatcher Watch(string folder, string extension, Action<string> onFile)
         {
-            var watcher = new FileSystemWatcher(folder, "*" + extension);
-            watcher.Created += (sender, e) => onFile(e.FullPath);
-            watcher.Changed += (sender, e) => onFile(e.FullPath);
-            watcher.Renamed += (sender, e) =>
+            var watcher = new FileSystemWatcher(folder);
+            FileSystemEventHandler handler = (sender, e) =>
             {
                 if (e.FullPath.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) onFile(e.FullPath);
             };
+            watcher.Created += handler;
+            watcher.Changed += handler;
+            watcher.Renamed += (sender, e) => handler(sender, e);
             watcher.EnableRaisingEvents = true;
             return watcher;
         }

@@ -1,11 +1,13 @@
 // Stand-in for the maker's StorageInfo library (the Windows volume manager). The volumes are the
 // files <name>.volume in the folder that STORAGEINFO_VOLUMES names, each with the lines
 // FileSystemName=... and Capacity=<bytes>; the folder <name> beside the file is the volume's root
-// and only mount point (no mount point when it is missing). A file added while it runs arrives.
+// and only mount point (no mount point when it is missing). A file added while it runs arrives:
+// the arrival goes to Trace, then to the handlers, one at a time.
 using Stubs;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
@@ -88,6 +90,7 @@ namespace StorageInfo
                     return;
                 }
             }
+            Trace.WriteLine($"StorageInfo: volume arrived {path}");
             VolumeInfoArrived?.Invoke(this, new VolumeInfoEventArgs(volumeInfo));
         }
 

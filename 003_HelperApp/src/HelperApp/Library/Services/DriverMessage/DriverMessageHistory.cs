@@ -69,7 +69,7 @@ namespace HelperApp.Library.Services.DriverMessage
         {
             // Linear scan over all entries; on equal timestamps the earlier-enumerated entry is
             // kept as oldest.
-            var oldestMessage = _lastSeenTimestampsByMessage.Aggregate((entry1, entry2) => entry1.Value < entry2.Value ? entry1 : entry2);
+            var oldestMessage = _lastSeenTimestampsByMessage.Aggregate((entry1, entry2) => entry1.Value <= entry2.Value ? entry1 : entry2);
             _lastSeenTimestampsByMessage.Remove(oldestMessage.Key);
         }
 

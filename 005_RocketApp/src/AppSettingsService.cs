@@ -1,0 +1,9 @@
+namespace RocketApp
+{
+    /// <summary>
+    /// The application's settings, handed to the services that depend on them.
+    /// </summary>
+    public class AppSettingsService
+    {
+    }
+}
