@@ -64,9 +64,16 @@ namespace Tests
                 service.OutputDataReceived += (sender, e) => output.WriteLine(e.Data ?? "");
                 service.BeginOutputReadLine();
 
-                Assert.True(Eventually.True(() => output.Contains("Service started")));
-                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
-                Assert.True(service.WaitForExit(30000));
+                try
+                {
+                    Assert.True(Eventually.True(() => output.Contains("Service started")));
+                    Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                    Assert.True(service.WaitForExit(30000));
+                }
+                finally
+                {
+                    if (!service.HasExited) service.Kill();
+                }
             }
         }
 
