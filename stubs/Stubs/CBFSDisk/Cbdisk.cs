@@ -29,7 +29,7 @@ namespace callback.CBFSDisk
 
     public class Cbdisk : IDisposable
     {
-        public const string ImageFileName = "disk.img";
+        private const string ImageFileName = "disk.img";
         private const int BlockSize = 64 * 1024;
 
         private string _folder;
