@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -42,6 +43,35 @@ namespace Tests
                 Assert.False(ImageRegistry.IsMounted(imagePath, out _));
             }
             Assert.False(Directory.Exists(mountPoint));
+        }
+
+        /// <summary>
+        /// MountingWindow checks and records a mount under AcquireExclusive: a second launch of the
+        /// same image waits for the first, then finds its mount.
+        /// </summary>
+        [Fact]
+        public void ASecondLaunchWaitsForTheFirstToRecordItsMount()
+        {
+            var imagePath = Path.Combine(_folder, "image.dmg");
+            IDisposable entry;
+            Task<bool> secondLaunch;
+            using (ImageRegistry.AcquireExclusive())
+            {
+                secondLaunch = Task.Run(() =>
+                {
+                    using (ImageRegistry.AcquireExclusive())
+                    {
+                        return ImageRegistry.IsMounted(imagePath, out _);
+                    }
+                });
+                Assert.False(secondLaunch.Wait(500));
+                entry = ImageRegistry.Add(imagePath, _folder);
+            }
+            using (entry)
+            {
+                Assert.True(secondLaunch.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(secondLaunch.Result);
+            }
         }
 
         [Fact]

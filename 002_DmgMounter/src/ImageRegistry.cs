@@ -48,10 +48,34 @@ namespace DmgMounter
         }
         
 
+        /// <summary>
+        /// Waits until no other launch holds the mutex; disposing the result releases it.
+        /// </summary>
         internal static IDisposable AcquireExclusive()
         {
-            var mutex = new Mutex(initiallyOwned: true, name: @"Global\macdrive.dmgmounter.mount");
-            return mutex;
+            var mutex = new Mutex(initiallyOwned: false, name: @"Global\macdrive.dmgmounter.mount");
+            try
+            {
+                mutex.WaitOne();
+            }
+            catch (AbandonedMutexException)
+            {
+                // A launch that ended while holding it leaves it owned by this one.
+            }
+            return new MutexOwnership(mutex);
+        }
+
+        private sealed class MutexOwnership : IDisposable
+        {
+            private readonly Mutex _mutex;
+
+            internal MutexOwnership(Mutex mutex) => _mutex = mutex;
+
+            public void Dispose()
+            {
+                _mutex.ReleaseMutex();
+                _mutex.Dispose();
+            }
         }
 
         internal static bool IsMounted(string imageFilePath, out string existingMountPoint)
