@@ -96,10 +96,11 @@ namespace HelperApp.Library.Services
                         StringBuilder sb = new StringBuilder(capacity);
                         NativeMethods.GetPrivateProfileString(".ShellClassInfo", "CLSID", "", sb, capacity, desktopPath);
                         // Exact, case-sensitive match; a file already holding this value is left
-                        // untouched, including its attributes.
-                        if (!sb.ToString().Equals(clsid))
+                        // untouched, including its attributes. A failed write (a read-only volume)
+                        // leaves no file whose attributes could be set.
+                        if (!sb.ToString().Equals(clsid)
+                            && NativeMethods.WritePrivateProfileString(".ShellClassInfo", "CLSID", clsid, desktopPath))
                         {
-                            _ = NativeMethods.WritePrivateProfileString(".ShellClassInfo", "CLSID", clsid, desktopPath);
                             // Passing null for every argument flushes the cached profile writes to
                             // disk, so the file exists before its attributes are read below.
                             _ = NativeMethods.WritePrivateProfileString(null, null, null, null);
