@@ -74,12 +74,13 @@ namespace MacDriveService.Library
 					var size = NearestPowerOfTwo((ulong)volumeInfo.Capacity);
 
 					// A soft expiration date marks a trial, so "Is activated" and "Is trial" are
-					// never both true.
+					// never both true; with no license (it could not be opened) the state is empty
+					// and both are false.
 					Telemetry.Event("Volume mounted")
 						.SetProperty("Volume: Format", volumeInfo.FileSystemName)
-						.SetProperty("License: State", _license.State)
-						.SetProperty("License: Is activated", _license.IsActive && !_license.SoftExpirationDate.HasValue)
-						.SetProperty("License: Is trial", _license.SoftExpirationDate.HasValue)
+						.SetProperty("License: State", _license?.State)
+						.SetProperty("License: Is activated", _license != null && _license.IsActive && !_license.SoftExpirationDate.HasValue)
+						.SetProperty("License: Is trial", _license?.SoftExpirationDate.HasValue == true)
 						.Submit();
 				}
 			});
