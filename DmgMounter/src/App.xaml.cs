@@ -29,7 +29,7 @@ namespace DmgMounter
                 var filePath = e.Args[0];
                 var window = new MountingWindow(IXDEFEN.Shell.SHFileInfo.ForPath(filePath).DisplayName);
                 window.Show();
-                window.MountAysnc(filePath);
+                window.MountAsync(filePath);
                 return;
             }
 

@@ -38,7 +38,7 @@ namespace DmgMounter
             NativeMethods.EnableMenuItem(hSysMenu, 0xF060, NativeMethods.MF_GRAYED);
         }
 
-        internal void MountAysnc(string imageFilePath)
+        internal void MountAsync(string imageFilePath)
         {
             // Runs on a thread-pool thread, so every UI access below goes through
             // Dispatcher.Invoke.
