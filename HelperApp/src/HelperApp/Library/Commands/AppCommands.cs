@@ -31,7 +31,7 @@ namespace HelperApp.Library.Commands
         /// Resolves the taskbar service from the Caliburn.Micro container at click time, so it must
         /// be registered before the icon is hidden.
         /// </summary>
-        public static ICommand HideIconCommand = new DelegateCommand(() => Caliburn.Micro.IoC.Get<Services.TaskbarService>().CloseTryIcon());
+        public static ICommand HideIconCommand = new DelegateCommand(() => Caliburn.Micro.IoC.Get<Services.TaskbarService>().CloseTrayIcon());
 
     }
 }

@@ -41,7 +41,7 @@ namespace HelperApp.Library.Services
         /// <summary>
         /// Removes the icon from the tray.
         /// </summary>
-        public void CloseTryIcon()
+        public void CloseTrayIcon()
         {
             if (_notifyIcon != null)
             {
