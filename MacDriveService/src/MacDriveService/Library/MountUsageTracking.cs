@@ -2,7 +2,7 @@ using System;
 using MacDrive;
 using StorageInfo;
 using System.Threading.Tasks;
-using w = System.Diagnostics.Trace;
+using System.Diagnostics;
 using RenlaVel;
 using AppTelemetry;
 
@@ -63,7 +63,7 @@ namespace MacDriveService.Library
 
 		private void OnVolumeArrived(IVolumeInfo volumeInfo)
 		{
-			w.WriteLine(@"Mount detected: " + volumeInfo.Path);
+			Trace.WriteLine(@"Mount detected: " + volumeInfo.Path);
 
 			Task.Run(() =>
 			{
