@@ -16,15 +16,14 @@ namespace DmgMounter
 
         internal static IDisposable Add(string imageFilePath, string mountPoint)
         {
-            var folder = _tempFolderPath;
-            if (!Directory.Exists(folder))
+            if (!Directory.Exists(_tempFolderPath))
             {
-                Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(_tempFolderPath);
             }
 
             // A GUID name keeps files from separate mounts and processes from colliding.
             var fileName = $"mounted-{Guid.NewGuid():N}.xml";
-            var filePath = Path.Combine(folder, fileName);
+            var filePath = Path.Combine(_tempFolderPath, fileName);
 
             {
                 var doc = new XDocument(
@@ -43,8 +42,7 @@ namespace DmgMounter
 
             // The returned handle owns the entry: closing it, or the process ending, deletes the
             // file. Sharing Read lets IsMounted open it meanwhile.
-            var fileHandle = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
-            return fileHandle;
+            return new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
         }
         
 

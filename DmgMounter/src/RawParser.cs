@@ -27,7 +27,7 @@ namespace DmgMounter
             // Both signatures are read big-endian.
             var hfsSignature =
                 (uint)streamBytes[0x400] << 8 |
-                (uint)streamBytes[0x401];
+                streamBytes[0x401];
 
             var isHFS = hfsSignature == HFS_SIGNATURE || hfsSignature == HFS_PLUS_SIGNATURE;
 

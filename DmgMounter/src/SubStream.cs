@@ -83,10 +83,9 @@ namespace DmgMounter
 		/// </summary>
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			var max = _size;
 			// Clamps to the window end, e.g. size 100, position 90, count 20 reads at most 10; at
 			// or past the end, 0.
-			count = (int)Math.Max(0, Math.Min(_position + count, max) - _position);
+			count = (int)Math.Max(0, Math.Min(_position + count, _size) - _position);
 			var read = _inner.Read(buffer, offset, count);
 			_position += read;
 			return read;
@@ -94,8 +93,7 @@ namespace DmgMounter
 
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			var max = _size;
-			count = (int)Math.Max(0, Math.Min(_position + count, max) - _position);
+			count = (int)Math.Max(0, Math.Min(_position + count, _size) - _position);
 			_inner.Write(buffer, offset, count);
 			_position += count;
 		}

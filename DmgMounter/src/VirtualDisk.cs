@@ -42,7 +42,7 @@ namespace DmgMounter
             try
             {
                 // Reads are served from the image's volume data.
-                e.BytesRead = (long)_dmgImage.ReadVolume((ulong)e.Offset, e.Buffer, (uint)e.BytesToRead);
+                e.BytesRead = _dmgImage.ReadVolume((ulong)e.Offset, e.Buffer, (uint)e.BytesToRead);
             }
             catch (Exception ex)
             {

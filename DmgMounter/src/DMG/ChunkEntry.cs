@@ -39,8 +39,7 @@ namespace DmgMounter.DMG
         /// </summary>
         public int OffsetIntoChunkFromAbsoluteOffset(ulong offset)
         {
-            var chunkOffset = TargetOffset;
-            return (int)(offset - chunkOffset);
+            return (int)(offset - TargetOffset);
         }
 
         /// <summary>
