@@ -103,11 +103,8 @@ namespace MacDriveService.Library
 			++next;
 
 			var pot = next >> 1;
-			var npot = next;
 
-			ulong powerOfTwo = ((npot - n) <= (n - pot)) ? npot : pot;
-
-			return powerOfTwo;
+			return ((next - n) <= (n - pot)) ? next : pot;
 		}
 	}
 }

@@ -28,9 +28,7 @@ namespace MacDriveService.Library
 		{
 			// Only media-arrival notifications are handled; their disk IDs are copied before any
 			// lookups.
-			var filteredNotifications = e.Notifications.Of(DiskEvent.MediaArrived).Select(d => d.DiskID);
-
-			var diskIds = filteredNotifications.ToArray();
+			var diskIds = e.Notifications.Of(DiskEvent.MediaArrived).Select(d => d.DiskID).ToArray();
 
 			foreach (var diskId in diskIds)
 			{
